@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Windows;
-using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
@@ -202,7 +201,17 @@ namespace Soldevio.Silverlight.Controls
 			}
 		}
 
-		public DataTemplate HeaderTemplate { get; set; }
+		public DataTemplate HeaderTemplate
+		{
+			get
+			{
+				return (DataTemplate)this.GetValue(HeaderTemplateProperty);
+			}
+			set
+			{
+				this.SetValue(HeaderTemplateProperty, value);
+			}
+		}
 
 		public int OpenDelay
 		{
