@@ -394,18 +394,12 @@ namespace Soldevio.Silverlight.Controls
 
 		private void DetachEvents(FrameworkElement element)
 		{
-			// Removal mirrors AttachEvents using the current flags; if OpenOnHover or OpenOnFocus
-			// changed after attaching, some handlers stay attached.
-			if (_openOnHover)
-			{
-				element.MouseEnter -= root_MouseEnter;
-				element.MouseLeave -= root_MouseLeave;
-			}
-			if (_openOnFocus)
-			{
-				element.GotFocus -= root_GotFocus;
-				element.LostFocus -= root_LostFocus;
-			}
+			// Removes every handler that AttachEvents may have added, whatever OpenOnHover and
+			// OpenOnFocus say now.
+			element.MouseEnter -= root_MouseEnter;
+			element.MouseLeave -= root_MouseLeave;
+			element.GotFocus -= root_GotFocus;
+			element.LostFocus -= root_LostFocus;
 		}
 
 		private void AttachEvents(FrameworkElement element)
@@ -503,13 +497,13 @@ namespace Soldevio.Silverlight.Controls
 
 		/// <summary>
 		/// Closing on leave needs CloseOnHover; when HoldOpenWhenFocused is set it additionally
-		/// requires HasFocus to be true.
+		/// requires that the control does not have focus.
 		/// </summary>
 		private bool CanCloseOnLeave()
 		{
 			if (_closeOnHover)
 			{
-				if ((HasFocus && HoldOpenWhenFocused) || !HoldOpenWhenFocused)
+				if (!HasFocus || !HoldOpenWhenFocused)
 				{
 					return true;
 				}
@@ -580,6 +574,7 @@ namespace Soldevio.Silverlight.Controls
 
 		public bool ClosePopup(bool validate)
 		{
+			bool closed = false;
 			if (this.PopupEnabled)
 			{
 				// Passing validate false forces the close; otherwise it only closes when leave
@@ -600,10 +595,11 @@ namespace Soldevio.Silverlight.Controls
 						this.PopupChildCanvas = null;
 					}
 					this.OnPopupClosed();
+					closed = true;
 				}
 			}
-			// Always returns true, whether or not the popup was closed.
-			return true;
+			// Says whether the popup was closed.
+			return closed;
 		}
 
 		public void OpenPopup(bool validate)
