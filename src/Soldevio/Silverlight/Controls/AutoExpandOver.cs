@@ -629,8 +629,8 @@ namespace Soldevio.Silverlight.Controls
 						}
 						if (currentTransform == null)
 						{
-							// Returning here skips PopupOpened even though PopupOpening fired and
-							// the Expanded state was entered.
+							// The popup is open without the modal overlay.
+							this.OnPopupOpened();
 							return;
 						}
 						this.PopupChildCanvas = new Canvas();
