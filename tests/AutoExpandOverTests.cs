@@ -120,7 +120,8 @@ namespace Soldevio.Silverlight.Controls.Tests
 		{
 			var control = new TestControl();
 			var host = TestHost.Show(control);
-			control.OpenOnHover = false;
+			// Set as a style or a binding sets it, past the property's setter.
+			control.SetValue(AutoExpandOver.OpenOnHoverProperty, false);
 			control.OpenOnFocus = false;
 			control.OnApplyTemplate();
 			control.OpenPopup(false);

@@ -13,8 +13,23 @@ using System.Windows.Threading;
 
 namespace System.Windows
 {
+	public delegate void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e);
+
+	public class DependencyPropertyChangedEventArgs : EventArgs
+	{
+		public object NewValue { get; internal set; }
+	}
+
 	public class PropertyMetadata
 	{
+		internal readonly object DefaultValue;
+		internal readonly PropertyChangedCallback Changed;
+
+		public PropertyMetadata(object defaultValue, PropertyChangedCallback propertyChangedCallback)
+		{
+			DefaultValue = defaultValue;
+			Changed = propertyChangedCallback;
+		}
 	}
 
 	public class DependencyProperty
@@ -27,9 +42,12 @@ namespace System.Windows
 
 		internal object DefaultValue { get; private set; }
 
+		internal PropertyMetadata Metadata { get; private set; }
+
 		public static DependencyProperty Register(string name, Type propertyType, Type ownerType, PropertyMetadata typeMetadata)
 		{
-			var property = new DependencyProperty { Name = name, OwnerType = ownerType, DefaultValue = propertyType.IsValueType ? Activator.CreateInstance(propertyType) : null };
+			var property = new DependencyProperty { Name = name, OwnerType = ownerType, Metadata = typeMetadata };
+			property.DefaultValue = typeMetadata != null ? typeMetadata.DefaultValue : propertyType.IsValueType ? Activator.CreateInstance(propertyType) : null;
 			registered.Add(property);
 			return property;
 		}
@@ -59,6 +77,7 @@ namespace System.Windows
 		public void SetValue(DependencyProperty dp, object value)
 		{
 			values[dp] = value;
+			if (dp.Metadata != null && dp.Metadata.Changed != null) dp.Metadata.Changed(this, new DependencyPropertyChangedEventArgs { NewValue = value });
 		}
 
 		internal static void SetProperty(object target, string name, object value)

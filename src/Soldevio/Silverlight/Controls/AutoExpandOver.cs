@@ -42,9 +42,9 @@ namespace Soldevio.Silverlight.Controls
 		public static readonly DependencyProperty CloseDelayProperty = DependencyProperty.Register("CloseDelay", typeof(int), typeof(AutoExpandOver), null);
 		public static readonly DependencyProperty OpenOnClickProperty = DependencyProperty.Register("OpenOnClick", typeof(bool), typeof(AutoExpandOver), null);
 		public static readonly DependencyProperty CloseOnClickProperty = DependencyProperty.Register("CloseOnClick", typeof(bool), typeof(AutoExpandOver), null);
-		public static readonly DependencyProperty OpenOnFocusProperty = DependencyProperty.Register("OpenOnFocus", typeof(bool), typeof(AutoExpandOver), null);
-		public static readonly DependencyProperty OpenOnHoverProperty = DependencyProperty.Register("OpenOnHover", typeof(bool), typeof(AutoExpandOver), null);
-		public static readonly DependencyProperty CloseOnHoverProperty = DependencyProperty.Register("CloseOnHover", typeof(bool), typeof(AutoExpandOver), null);
+		public static readonly DependencyProperty OpenOnFocusProperty = DependencyProperty.Register("OpenOnFocus", typeof(bool), typeof(AutoExpandOver), new PropertyMetadata(true, (d, e) => ((AutoExpandOver)d)._openOnFocus = (bool)e.NewValue));
+		public static readonly DependencyProperty OpenOnHoverProperty = DependencyProperty.Register("OpenOnHover", typeof(bool), typeof(AutoExpandOver), new PropertyMetadata(true, (d, e) => ((AutoExpandOver)d)._openOnHover = (bool)e.NewValue));
+		public static readonly DependencyProperty CloseOnHoverProperty = DependencyProperty.Register("CloseOnHover", typeof(bool), typeof(AutoExpandOver), new PropertyMetadata(true, (d, e) => ((AutoExpandOver)d)._closeOnHover = (bool)e.NewValue));
 		public static readonly DependencyProperty HoldOpenWhenFocusedProperty = DependencyProperty.Register("HoldOpenWhenFocused", typeof(bool), typeof(AutoExpandOver), null);
 		private const string RootElementPart = "RootElement1";
 		private const string HeaderElementPart = "HeaderElement1";
