@@ -515,8 +515,9 @@ namespace Soldevio.Silverlight.Controls
 		{
 			this.HasFocus = true;
 			// A focused ContentControl named "ContentArea1" inside this control closes the popup,
-			// provided child grids validate.
-			if (e.OriginalSource is ContentControl && e.OriginalSource is ContentControl && !(e.OriginalSource is AutoExpandOver))
+			// provided child grids validate. GotFocus bubbles through the parts to the control, so
+			// only the control's own handler closes it, once.
+			if (sender == this && e.OriginalSource is ContentControl && !(e.OriginalSource is AutoExpandOver))
 			{
 				ContentControl content = e.OriginalSource as ContentControl;
 				if (content.Name == "ContentArea1")
@@ -591,6 +592,7 @@ namespace Soldevio.Silverlight.Controls
 						this.PopupChildCanvas.Children.Remove(this.PopupChild);
 						this.PopupElement.Child = this.PopupChild;
 						this.OutsidePopupCanvas.MouseLeftButtonDown -= this.OutsidePopupCanvas_MouseLeftButtonDown;
+						this.PopupChild.MouseLeftButtonDown -= this.ContentElement_MouseLeftButtonDown;
 						this.OutsidePopupCanvas = null;
 						this.PopupChildCanvas = null;
 					}
