@@ -309,7 +309,6 @@ namespace Soldevio.Silverlight.Controls
 			set
 			{
 				this.SetValue(OpenOnFocusProperty, value);
-				_openOnFocus = value;
 			}
 		}
 
@@ -322,7 +321,6 @@ namespace Soldevio.Silverlight.Controls
 			set
 			{
 				this.SetValue(OpenOnHoverProperty, value);
-				_openOnHover = value;
 			}
 		}
 
@@ -335,7 +333,6 @@ namespace Soldevio.Silverlight.Controls
 			set
 			{
 				this.SetValue(CloseOnHoverProperty, value);
-				_closeOnHover = value;
 			}
 		}
 
