@@ -477,9 +477,9 @@ namespace Soldevio.Silverlight.Controls
 			this.IsMouseOver = true;
 			if (_openOnHover)
 			{
-				// One-shot timer: the second argument of -1 disables repeats, so each enter or
+				// One-shot timer: a period of Timeout.Infinite disables repeats, so each enter or
 				// leave restarts the countdown from scratch.
-				_popTimer.Change(OpenDelay, -1);
+				_popTimer.Change(OpenDelay, Timeout.Infinite);
 			}
 		}
 
@@ -488,7 +488,7 @@ namespace Soldevio.Silverlight.Controls
 			this.IsMouseOver = false;
 			if (CanCloseOnLeave())
 			{
-				_popTimer.Change(CloseDelay, -1);
+				_popTimer.Change(CloseDelay, Timeout.Infinite);
 			}
 		}
 
