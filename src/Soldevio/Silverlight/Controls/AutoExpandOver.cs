@@ -193,7 +193,7 @@ namespace Soldevio.Silverlight.Controls
 		{
 			get
 			{
-				return (Object)this.GetValue(HeaderProperty);
+				return this.GetValue(HeaderProperty);
 			}
 			set
 			{
@@ -639,9 +639,8 @@ namespace Soldevio.Silverlight.Controls
 						// the popup lands on it.
 						this.OutsidePopupCanvas.Width = Application.Current.Host.Content.ActualWidth;
 						this.OutsidePopupCanvas.Height = Application.Current.Host.Content.ActualHeight;
-						Matrix currentMatrix = currentTransform.Matrix;
 						Matrix invertedMatrix;
-						System.Windows.Controls.Extensions.Invert(currentMatrix, out invertedMatrix);
+						currentTransform.Matrix.Invert(out invertedMatrix);
 						currentTransform.Matrix = invertedMatrix;
 						// The inverted transform cancels the popup's offset so the overlay's
 						// origin sits at the top-left of the host.
