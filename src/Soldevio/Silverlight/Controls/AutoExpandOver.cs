@@ -246,8 +246,7 @@ namespace Soldevio.Silverlight.Controls
 			set
 			{
 				this.SetValue(MakeModalProperty, value);
-				// The field copies are read by event wiring and timer code, so they only follow
-				// changes made through these setters.
+				// Unlike the hover and focus flags, this field copy only follows this setter.
 				_makeModal = value;
 			}
 		}
