@@ -246,7 +246,7 @@ namespace Soldevio.Silverlight.Controls
 			set
 			{
 				this.SetValue(MakeModalProperty, value);
-				// Unlike the hover and focus flags, this field copy only follows this setter.
+				// Unlike OpenOnHover, OpenOnFocus and CloseOnHover, this field copy only follows this setter.
 				_makeModal = value;
 			}
 		}
